@@ -272,8 +272,14 @@ public class JobTests
     public void QuitStopsTheScanner()
     {
         var player = new Player();
-        Listed(player, "A");
-        player.Quit();
+        try
+        {
+            Listed(player, "A");
+        }
+        finally
+        {
+            player.Quit();
+        }
         new UdpClient(12346).Close();
     }
 }

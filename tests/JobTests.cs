@@ -181,6 +181,8 @@ public class JobTests
                 Assert.StartsWith("2 Socket服务器监听启动......\n客户端已连接！", screen[2]);
                 Assert.Contains("4 设备已连接：A", screen);
 
+                // Turned off once the server waits for the next packet, it answers that one and closes.
+                Thread.Sleep(100);
                 Click(player, "[断开网络连接]");
                 Exchange(platform, Packet(1));
                 Assert.Equal(0, platform.GetStream().Read(new byte[56], 0, 56));

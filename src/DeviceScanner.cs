@@ -20,7 +20,7 @@ public class DeviceScanner : MonoBehaviour
 
     /// <summary>
     /// Shared with the UI thread, which reads it and prunes stale entries, while the scan thread
-    /// adds, removes and sorts it without locking.
+    /// adds, removes and sorts it; both lock the list.
     /// </summary>
     public List<(string deviceName, string macAddress, string ipAddress, DateTime)> discoveredDevices;
     public (string deviceName, string macAddress, string ipAddress, DateTime) selectedDevice;
@@ -95,23 +95,26 @@ public class DeviceScanner : MonoBehaviour
                             string macAddress = parts[2];
                             string ipAddress = scanEndPoint.Address.ToString();
                             DateTime now = DateTime.Now;
-                            var existingDevice = discoveredDevices.Find(d => d.deviceName == deviceName && d.macAddress == macAddress && d.ipAddress == ipAddress);
-
-                            // Re-adding a known device refreshes its timestamp so the 5-second
-                            // pruning in the UI keeps it listed.
-                            if (existingDevice != default)
+                            lock (discoveredDevices)
                             {
-                                discoveredDevices.Remove(existingDevice);
-                                discoveredDevices.Add((deviceName, macAddress, ipAddress, now));
+                                var existingDevice = discoveredDevices.Find(d => d.deviceName == deviceName && d.macAddress == macAddress && d.ipAddress == ipAddress);
 
+                                // Re-adding a known device refreshes its timestamp so the 5-second
+                                // pruning in the UI keeps it listed.
+                                if (existingDevice != default)
+                                {
+                                    discoveredDevices.Remove(existingDevice);
+                                    discoveredDevices.Add((deviceName, macAddress, ipAddress, now));
+
+                                }
+                                else
+                                {
+                                    UnityEngine.Debug.Log("发现设备: " + deviceName + ", MAC: " + macAddress + ", IP: " + ipAddress);
+                                    discoveredDevices.Add((deviceName, macAddress, ipAddress, now));
+                                }
+                                // Sorted by MAC so button order stays stable as timestamps refresh.
+                                discoveredDevices.Sort((a, b) => string.Compare(a.macAddress, b.macAddress, StringComparison.Ordinal));
                             }
-                            else
-                            {
-                                UnityEngine.Debug.Log("发现设备: " + deviceName + ", MAC: " + macAddress + ", IP: " + ipAddress);
-                                discoveredDevices.Add((deviceName, macAddress, ipAddress, now));
-                            }
-                            // Sorted by MAC so button order stays stable as timestamps refresh.
-                            discoveredDevices.Sort((a, b) => string.Compare(a.macAddress, b.macAddress, StringComparison.Ordinal));
 
                         // The selected device is reconfirmed on every discovery packet, from any
                         // device.

@@ -20,7 +20,8 @@ public class HexVR_Sokcet : MonoBehaviour
     private Vector2 scrollPosition2 = new Vector2(0, 0);
 
     /// <summary>
-    /// Written by the server thread and read by Update and OnGUI with no locking.
+    /// Written by the server thread and read by Update, both under packetLock, so that a frame
+    /// never mixes values of two packets.
     /// </summary>
     public Vector3 odt_speed = new Vector3(0, 0, 0);
     public Vector3 point1 = new Vector3(0, 0, 0);
@@ -34,6 +35,8 @@ public class HexVR_Sokcet : MonoBehaviour
     private int ODTrownum = 1;
 
     private Thread thStartServer;
+    private TcpListener serverListener;
+    private readonly object packetLock = new object();
     private bool issocketopen;
     public int tracking_state;
     public int ID;
@@ -74,6 +77,7 @@ public class HexVR_Sokcet : MonoBehaviour
             else
             {
                 issocketopen = false;
+                serverListener.Stop();
                 socketstr = "建立网络连接";
 				Myprint("服务器断开连接......", false);
                 ODTmessage = "平台当前速度：未连接";
@@ -97,36 +101,39 @@ public class HexVR_Sokcet : MonoBehaviour
         GUI.TextField(new Rect(new Rect(0, Screen.height - 435, 300, 30)), ODTmessage);
 
         // Devices not heard from in more than 5 seconds drop off the list; the scanner thread adds
-        // to the same list concurrently.
-        deviceScanner.discoveredDevices.RemoveAll(device => (DateTime.Now - device.Item4).TotalSeconds > 5);
+        // to the same list, so both lock it.
+        lock (deviceScanner.discoveredDevices)
+        {
+            deviceScanner.discoveredDevices.RemoveAll(device => (DateTime.Now - device.Item4).TotalSeconds > 5);
 
-        if (!deviceScanner.selectedDevice_exist)
-        {
-            GUI.TextArea(new Rect(0, Screen.height - 560, 300,20), "选择待连接设备：");
-        }else if (deviceScanner.selectedDevice_connected)
-        {
-            GUI.TextArea(new Rect(0, Screen.height - 560, 300, 20), "设备已连接：" + deviceScanner.selectedDevice.Item1);
-        }
-        else
-        {
-            GUI.TextArea(new Rect(0, Screen.height - 560, 300, 20), "已选择设备：" + deviceScanner.selectedDevice.Item1);
-        }
-
-        scrollPosition2 = GUI.BeginScrollView(new Rect(0, Screen.height-535, 300, 60), scrollPosition2, new Rect(0, 0, 280, Mathf.Max(80, 20* deviceScanner.discoveredDevices.Count)));
-        for(int i=0;i< deviceScanner.discoveredDevices.Count;i++)
-        {
-            if (GUI.Button(new Rect(0, i * 20, 280, 20), deviceScanner.discoveredDevices[i].Item1))
+            if (!deviceScanner.selectedDevice_exist)
             {
-                // Before switching selection, the previously chosen device is told to disconnect;
-                // with nothing selected yet this sends with null fields.
-                if (deviceScanner.discoveredDevices[i].Item1 != deviceScanner.selectedDevice.Item1)
-                {
-                    deviceScanner.SendDisconnect(deviceScanner.selectedDevice.Item1, deviceScanner.selectedDevice.Item2, deviceScanner.selectedDevice.Item3);
-                }
-                deviceScanner.SelectOneDevice(deviceScanner.discoveredDevices[i]);
+                GUI.TextArea(new Rect(0, Screen.height - 560, 300,20), "选择待连接设备：");
+            }else if (deviceScanner.selectedDevice_connected)
+            {
+                GUI.TextArea(new Rect(0, Screen.height - 560, 300, 20), "设备已连接：" + deviceScanner.selectedDevice.Item1);
             }
+            else
+            {
+                GUI.TextArea(new Rect(0, Screen.height - 560, 300, 20), "已选择设备：" + deviceScanner.selectedDevice.Item1);
+            }
+
+            scrollPosition2 = GUI.BeginScrollView(new Rect(0, Screen.height-535, 300, 60), scrollPosition2, new Rect(0, 0, 280, Mathf.Max(80, 20* deviceScanner.discoveredDevices.Count)));
+            for(int i=0;i< deviceScanner.discoveredDevices.Count;i++)
+            {
+                if (GUI.Button(new Rect(0, i * 20, 280, 20), deviceScanner.discoveredDevices[i].Item1))
+                {
+                    // Before switching selection, the previously chosen device is told to disconnect;
+                    // with nothing selected yet this sends with null fields.
+                    if (deviceScanner.discoveredDevices[i].Item1 != deviceScanner.selectedDevice.Item1)
+                    {
+                        deviceScanner.SendDisconnect(deviceScanner.selectedDevice.Item1, deviceScanner.selectedDevice.Item2, deviceScanner.selectedDevice.Item3);
+                    }
+                    deviceScanner.SelectOneDevice(deviceScanner.discoveredDevices[i]);
+                }
+            }
+            GUI.EndScrollView();
         }
-        GUI.EndScrollView();
 
         GUILayout.BeginArea(new Rect(0, 20, 200, 600));
 
@@ -188,18 +195,21 @@ public class HexVR_Sokcet : MonoBehaviour
 		    socketstr = "建立网络连接";
 
         
-        if (tracking_state == 2)
+        lock (packetLock)
         {
-            // Positions are drawn at twice the received scale; only applied while tracking_state
-            // is 2.
-            GameObject.Find("Sphere1").transform.position = point1 * 2;
-            GameObject.Find("Sphere2").transform.position = point2 * 2;
-            GameObject.Find("Sphere1").transform.rotation = Quaternion.Euler(point1_euler.x, point1_euler.y, point1_euler.z);
-            GameObject.Find("Sphere2").transform.rotation = Quaternion.Euler(point2_euler.x, point2_euler.y, point2_euler.z);
+            if (tracking_state == 2)
+            {
+                // Positions are drawn at twice the received scale; only applied while tracking_state
+                // is 2.
+                GameObject.Find("Sphere1").transform.position = point1 * 2;
+                GameObject.Find("Sphere2").transform.position = point2 * 2;
+                GameObject.Find("Sphere1").transform.rotation = Quaternion.Euler(point1_euler.x, point1_euler.y, point1_euler.z);
+                GameObject.Find("Sphere2").transform.rotation = Quaternion.Euler(point2_euler.x, point2_euler.y, point2_euler.z);
+            }
+             
+            // The cube moves opposite to the platform speed, scaled by frame time.
+            GameObject.Find("Cube").transform.Translate((-odt_speed) * Time.deltaTime);
         }
-         
-        // The cube moves opposite to the platform speed, scaled by frame time.
-        GameObject.Find("Cube").transform.Translate((-odt_speed) * Time.deltaTime);
 
     }
 
@@ -207,28 +217,38 @@ public class HexVR_Sokcet : MonoBehaviour
 	{
         TcpListener mTctListener;
         mTctListener = new TcpListener(IPAddress.Any, int.Parse("12345"));
+        serverListener = mTctListener;
 
         mTctListener.Start();
 
         socketstr = "服务器监听启动...";
         Myprint("Socket服务器监听启动......", false);
         Debug.Log("Socket服务器监听启动......");
-        // Blocks until a connection arrives; turning the button off does not interrupt this wait.
-        TcpClient mTcpClient = mTctListener.AcceptTcpClient();
-
-        // Connections from any address other than the selected device are closed and the listener
-        // keeps waiting, unless the operator has turned the server off meanwhile.
-        while (!IsSelectedDevice(mTcpClient))
+        // Blocks until a connection arrives; turning the button off stops the listener, which ends
+        // this wait.
+        TcpClient mTcpClient;
+        try
         {
-            Debug.Log("忽略非所选设备的连接：" + mTcpClient.Client.RemoteEndPoint);
-            mTcpClient.Close();
-            if (!issocketopen)
-            {
-                mTctListener.Stop();
-                ODTmessage = "平台当前速度：未连接";
-                return;
-            }
             mTcpClient = mTctListener.AcceptTcpClient();
+
+            // Connections from any address other than the selected device are closed and the listener
+            // keeps waiting, unless the operator has turned the server off meanwhile.
+            while (!IsSelectedDevice(mTcpClient))
+            {
+                Debug.Log("忽略非所选设备的连接：" + mTcpClient.Client.RemoteEndPoint);
+                mTcpClient.Close();
+                if (!issocketopen)
+                {
+                    mTctListener.Stop();
+                    ODTmessage = "平台当前速度：未连接";
+                    return;
+                }
+                mTcpClient = mTctListener.AcceptTcpClient();
+            }
+        }
+        catch (Exception e) when (e is SocketException || e is InvalidOperationException)
+        {
+            return;
         }
 
         Debug.Log("客户端已连接！local:" + mTcpClient.Client.LocalEndPoint + "<---Client:" + mTcpClient.Client.RemoteEndPoint);
@@ -257,12 +277,13 @@ public class HexVR_Sokcet : MonoBehaviour
             try
             {
 
-                // Assumes each read returns one whole 56-byte packet; a short read is still parsed
-                // as a full packet.
-                Int32 bytes = stream.Read(buffer, 0, 56);
+                // Reads until one whole 56-byte packet has arrived, however TCP splits the stream.
+                Int32 bytes = 0, read;
+                while (bytes < 56 && (read = stream.Read(buffer, bytes, 56 - bytes)) > 0)
+                    bytes += read;
 
-                // Zero bytes means the peer closed the connection.
-                if (bytes == 0)
+                // Fewer bytes mean the peer closed the connection.
+                if (bytes < 56)
                 {
                     socketstr = "建立网络连接";
                     issocketopen = false;
@@ -273,36 +294,38 @@ public class HexVR_Sokcet : MonoBehaviour
                 }
                 // Bytes 0-3 are the packet type: 1 carries positions and speed, 2 carries
                 // rotations in radians; bytes 52-55 always carry the tracking state.
-                ID = System.BitConverter.ToInt32(buffer, 0);
-                if (ID == 1)
+                lock (packetLock)
                 {
-                    point1.x = System.BitConverter.ToSingle(buffer, 12);
-                    point1.y = System.BitConverter.ToSingle(buffer, 16);
-                    point1.z = System.BitConverter.ToSingle(buffer, 20);
-                    // Speed is stored as x = -field24, y = field32, z = field28, so the platform's
-                    // axes are swapped and mirrored into Unity's frame.
-                    odt_speed.x = -System.BitConverter.ToSingle(buffer, 24);
-                    odt_speed.y = System.BitConverter.ToSingle(buffer, 32);
-                    odt_speed.z = System.BitConverter.ToSingle(buffer, 28);
-                    point2.x = System.BitConverter.ToSingle(buffer, 36);
-                    point2.y = System.BitConverter.ToSingle(buffer, 40);
-                    point2.z = System.BitConverter.ToSingle(buffer, 44);           
-                }
-                else if(ID==2)
-                {
-                    // Radians to degrees using 3.14 rather than pi, so angles read about 0.05%
-                    // large, e.g. 3.14 rad becomes exactly 180.
-                    point1_euler.x = System.BitConverter.ToSingle(buffer, 12) / 3.14f * 180.0f;
-                    point1_euler.y = System.BitConverter.ToSingle(buffer, 16) / 3.14f * 180.0f;
-                    point1_euler.z = System.BitConverter.ToSingle(buffer, 20) / 3.14f *180.0f;
+                    ID = System.BitConverter.ToInt32(buffer, 0);
+                    if (ID == 1)
+                    {
+                        point1.x = System.BitConverter.ToSingle(buffer, 12);
+                        point1.y = System.BitConverter.ToSingle(buffer, 16);
+                        point1.z = System.BitConverter.ToSingle(buffer, 20);
+                        // Speed is stored as x = -field24, y = field32, z = field28, so the platform's
+                        // axes are swapped and mirrored into Unity's frame.
+                        odt_speed.x = -System.BitConverter.ToSingle(buffer, 24);
+                        odt_speed.y = System.BitConverter.ToSingle(buffer, 32);
+                        odt_speed.z = System.BitConverter.ToSingle(buffer, 28);
+                        point2.x = System.BitConverter.ToSingle(buffer, 36);
+                        point2.y = System.BitConverter.ToSingle(buffer, 40);
+                        point2.z = System.BitConverter.ToSingle(buffer, 44);           
+                    }
+                    else if(ID==2)
+                    {
+                        // Radians to degrees.
+                        point1_euler.x = System.BitConverter.ToSingle(buffer, 12) / (float)Math.PI * 180.0f;
+                        point1_euler.y = System.BitConverter.ToSingle(buffer, 16) / (float)Math.PI * 180.0f;
+                        point1_euler.z = System.BitConverter.ToSingle(buffer, 20) / (float)Math.PI * 180.0f;
 
-                    point2_euler.x = System.BitConverter.ToSingle(buffer, 36) / 3.14f *180.0f;
-                    point2_euler.y = System.BitConverter.ToSingle(buffer, 40) / 3.14f *180.0f;
-                    point2_euler.z = System.BitConverter.ToSingle(buffer, 44) / 3.14f * 180.0f;
-                }
+                        point2_euler.x = System.BitConverter.ToSingle(buffer, 36) / (float)Math.PI * 180.0f;
+                        point2_euler.y = System.BitConverter.ToSingle(buffer, 40) / (float)Math.PI * 180.0f;
+                        point2_euler.z = System.BitConverter.ToSingle(buffer, 44) / (float)Math.PI * 180.0f;
+                    }
                 
 
-                tracking_state = System.BitConverter.ToInt32(buffer,52);
+                    tracking_state = System.BitConverter.ToInt32(buffer,52);
+                }
                 ODTmessage = "平台当前速度：" + odt_speed.ToString("F4");
 
                 // One command frame is sent back for every packet received, so the platform gets
@@ -374,8 +397,7 @@ public class HexVR_Sokcet : MonoBehaviour
     }
 
     /// <summary>
-    /// replace_org is ignored; text is always appended on a new line, and rownum is never advanced
-    /// here.
+    /// replace_org is ignored; text is always appended on a new line, and rownum counts the rows.
     /// </summary>
     private void Myprint(string str, bool replace_org = false)
     {
@@ -387,6 +409,7 @@ public class HexVR_Sokcet : MonoBehaviour
         {
             message = message + "\n" + str;
         }
+        rownum = message.Split('\n').Length;
     }
 
     void OnApplicationQuit()

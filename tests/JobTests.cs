@@ -167,6 +167,10 @@ public class JobTests
         try
         {
             Click(player, "[A]");
+            // Turned off while no platform has connected yet, the server opens again on its port.
+            Click(player, "[建立网络连接]");
+            for (int i = 0; i < 100 && !player.Frame().Contains("0 [服务器监听启动...]"); i++) Thread.Sleep(50);
+            player.Frame(0);
             Click(player, "[建立网络连接]");
             using (var other = Connect("127.0.0.2"))
             {
@@ -178,7 +182,7 @@ public class JobTests
                 Exchange(platform, Packet(1));
                 var screen = player.Frame();
                 Assert.Contains("0 [断开网络连接]", screen);
-                Assert.StartsWith("2 Socket服务器监听启动......\n客户端已连接！", screen[2]);
+                Assert.StartsWith("2 Socket服务器监听启动......\n服务器断开连接......\nSocket服务器监听启动......\n客户端已连接！", screen[2]);
                 Assert.Contains("4 设备已连接：A", screen);
 
                 // Turned off once the server waits for the next packet, it answers that one and closes.
@@ -205,14 +209,18 @@ public class JobTests
         var player = Connected(out TcpClient platform);
         try
         {
-            Exchange(platform, Packet(1, 1, 2, 3, 0.5f, 0.25f, 0.125f, 4, 5, 6));
+            // A packet split over two reads is parsed whole.
+            byte[] packet = Packet(1, 1, 2, 3, 0.5f, 0.25f, 0.125f, 4, 5, 6);
+            platform.GetStream().Write(packet, 0, 30);
+            Thread.Sleep(100);
+            Exchange(platform, packet.Skip(30).ToArray());
             Assert.Contains("3 平台当前速度：(-0.5000, 0.1250, 0.2500)", player.Frame());
             Assert.Equal(new Vector3(2, 4, 6), GameObject.Find("Sphere1").transform.position);
             Assert.Equal(new Vector3(8, 10, 12), GameObject.Find("Sphere2").transform.position);
             Vector3 cube = GameObject.Find("Cube").transform.position;
             Assert.True(cube.x > 0 && cube.y < 0 && cube.z < 0);
 
-            Exchange(platform, Packet(2, 3.14f, 0, 0, 0, 0, 0, 0, 0, -3.14f));
+            Exchange(platform, Packet(2, (float)Math.PI, 0, 0, 0, 0, 0, 0, 0, -(float)Math.PI));
             player.Frame();
             Assert.Equal(new Vector3(180, 0, 0), GameObject.Find("Sphere1").transform.rotation.eulerAngles);
             Assert.Equal(new Vector3(0, 0, -180), GameObject.Find("Sphere2").transform.rotation.eulerAngles);

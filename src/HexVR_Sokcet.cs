@@ -216,7 +216,7 @@ public class HexVR_Sokcet : MonoBehaviour
 	void StartServer()
 	{
         TcpListener mTctListener;
-        mTctListener = new TcpListener(IPAddress.Any, int.Parse("12345"));
+        mTctListener = new TcpListener(IPAddress.Any, 12345);
         serverListener = mTctListener;
 
         mTctListener.Start();
@@ -265,12 +265,7 @@ public class HexVR_Sokcet : MonoBehaviour
             deviceScanner.selectedDevice_connected = true;
         }
 
-        byte[] buffer1 = new Byte[56];
-
-        byte[] buffer2 = new Byte[56];
-
         byte[] buffer = new Byte[56];
-        string result;
 
         do
         {
@@ -333,7 +328,6 @@ public class HexVR_Sokcet : MonoBehaviour
                 mTcpClient.Client.Send(get_cmd_bytes());
 
                 Debug.Log(tracking_state.ToString()+point1.ToString()+point2.ToString()+odt_speed.ToString());
-                result = System.Text.Encoding.Unicode.GetString(buffer, 0, bytes);
                 Debug.Log(".数据长度:[" + bytes.ToString() + "byte]");
             }
             catch (Exception mExcepiton)

@@ -215,11 +215,11 @@ public class HexVR_Sokcet : MonoBehaviour
 
 	void StartServer()
 	{
-        TcpListener mTctListener;
-        mTctListener = new TcpListener(IPAddress.Any, 12345);
-        serverListener = mTctListener;
+        TcpListener mTcpListener;
+        mTcpListener = new TcpListener(IPAddress.Any, 12345);
+        serverListener = mTcpListener;
 
-        mTctListener.Start();
+        mTcpListener.Start();
 
         socketstr = "服务器监听启动...";
         Myprint("Socket服务器监听启动......", false);
@@ -229,7 +229,7 @@ public class HexVR_Sokcet : MonoBehaviour
         TcpClient mTcpClient;
         try
         {
-            mTcpClient = mTctListener.AcceptTcpClient();
+            mTcpClient = mTcpListener.AcceptTcpClient();
 
             // Connections from any address other than the selected device are closed and the listener
             // keeps waiting, unless the operator has turned the server off meanwhile.
@@ -239,11 +239,11 @@ public class HexVR_Sokcet : MonoBehaviour
                 mTcpClient.Close();
                 if (!issocketopen)
                 {
-                    mTctListener.Stop();
+                    mTcpListener.Stop();
                     ODTmessage = "平台当前速度：未连接";
                     return;
                 }
-                mTcpClient = mTctListener.AcceptTcpClient();
+                mTcpClient = mTcpListener.AcceptTcpClient();
             }
         }
         catch (Exception e) when (e is SocketException || e is InvalidOperationException)
@@ -330,20 +330,20 @@ public class HexVR_Sokcet : MonoBehaviour
                 Debug.Log(tracking_state.ToString()+point1.ToString()+point2.ToString()+odt_speed.ToString());
                 Debug.Log(".数据长度:[" + bytes.ToString() + "byte]");
             }
-            catch (Exception mExcepiton)
+            catch (Exception mException)
             {
                 socketstr = "建立网络连接";
                 issocketopen = false;
                 ODTmessage = "平台当前速度：未连接";
 
-                Myprint("客户端异常：" + mExcepiton.Message, false);
-                Debug.Log("客户端异常：" + mExcepiton.Message);
+                Myprint("客户端异常：" + mException.Message, false);
+                Debug.Log("客户端异常：" + mException.Message);
                 break;
             }
         } while (issocketopen);
 
         mTcpClient.Close();
-        mTctListener.Stop();
+        mTcpListener.Stop();
 
         // Teardown tells the selected device to disconnect, clears the selection and resumes
         // discovery.

@@ -169,7 +169,7 @@ public class JobTests
             Click(player, "[A]");
             // Turned off while no platform has connected yet, the server opens again on its port.
             Click(player, "[建立网络连接]");
-            for (int i = 0; i < 100 && !player.Frame().Contains("0 [服务器监听启动...]"); i++) Thread.Sleep(50);
+            for (int i = 0; i < 100 && !player.Frame().Contains("2 Socket服务器监听启动......"); i++) Thread.Sleep(50);
             player.Frame(0);
             Click(player, "[建立网络连接]");
             using (var other = Connect("127.0.0.2"))
